@@ -428,6 +428,47 @@ public sealed partial class ChatViewModel : ViewModelBase
         }
     }
 
+    private const int MaxFfmpegRetries = 2;
+
+    private async Task ExecuteFfmpegWithRetryAsync(FfmpegCommand command, CancellationToken ct, int retryCount)
+    {
+        _log.Command($"FFmpeg: {command.Arguments}");
+        try
+        {
+            await _ffmpegService.RunAsync(command.Arguments, new Progress<double>(f =>
+            {
+                FfmpegProgress = f;
+                ProgressLabel = $"{command.Description} {f:P0}";
+            }), ct);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException && retryCount < MaxFfmpegRetries)
+        {
+            Logger.Warn(ex, "FFmpeg failed; asking the AI for a fix (retry {Retry})", retryCount + 1);
+            FfmpegProgress = 0;
+            ProgressLabel = string.Empty;
+            // The failed action goes back with the error, so the AI can answer with a corrected one.
+            string json = System.Text.Json.JsonSerializer.Serialize(
+                new ExecutableAction(ActionType.FfmpegExecute, command), System.Text.Json.JsonSerializerOptions.Web);
+            var reply = new ChatMessage { Role = "assistant" };
+            AddMessageUiSafe(reply);
+            await foreach (string chunk in _aiService.StreamResponseAsync(
+                $"This action failed:\n```json\n{json}\n```\nFFmpeg said:\n{ex.Message}\nAnswer with a corrected action.",
+                CurrentFilePath, _vlcService.CurrentPosition, _cachedMetadata, _vlcService.GetAudioTracks(),
+                _vlcService.GetSubtitleTracks(), _pendingCompanionFiles.Count > 0 ? _pendingCompanionFiles : null,
+                _whisperService.IsModelDownloaded(), _hwHolder.Value, ct))
+                reply.Content += chunk;
+            foreach (ExecutableAction action in _aiService.ParseLastResponse())
+                await ExecuteActionAsync(action, ct, retryCount + 1);
+            return;
+        }
+
+        FfmpegProgress = 0;
+        ProgressLabel = string.Empty;
+        AddMessageUiSafe(new ChatMessage { Role = "system", Content = _loc.Get("Chat.FfmpegDone", command.Description ?? "") });
+        RefreshCompanionFiles();
+        FileBrowserRefreshRequested?.Invoke(this, EventArgs.Empty);
+    }
+
     private async Task TranscribeAsync(string language, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(CurrentFilePath))

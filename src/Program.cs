@@ -1,0 +1,15 @@
+using Avalonia;
+using IaVideoCutty.Models;
+using NLog;
+
+namespace IaVideoCutty;
+
+internal static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        LogManager.Setup().LoadConfiguration(b => b.ForLogger().WriteToConsole().WriteToFile(Path.Combine(AppConfig.Folder, "log.txt")));
+        AppBuilder.Configure<App>().UsePlatformDetect().StartWithClassicDesktopLifetime(args);
+    }
+}

@@ -1,0 +1,8 @@
+using IaVideoCutty.Models;
+
+namespace IaVideoCutty.Services.Interfaces;
+
+public interface IConfigService
+{
+    AppConfig Current { get; }
+}

@@ -1,0 +1,6 @@
+namespace IaVideoCutty.Services.Interfaces;
+
+public interface IOllamaManagementService
+{
+    Task<bool> IsRunningAsync(CancellationToken ct);
+}

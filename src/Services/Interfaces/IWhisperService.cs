@@ -1,0 +1,11 @@
+using IaVideoCutty.Models;
+
+namespace IaVideoCutty.Services.Interfaces;
+
+public interface IWhisperService
+{
+    bool IsModelDownloaded();
+
+    Task<string> TranscribeAsync(
+        string filePath, string language, string? model, IProgress<ProgressUpdate>? progress, CancellationToken ct);
+}

@@ -1,0 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace IaVideoCutty.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject;
