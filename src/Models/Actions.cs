@@ -1,5 +1,8 @@
+using System.Text.Json.Serialization;
+
 namespace IaVideoCutty.Models;
 
+[JsonConverter(typeof(JsonStringEnumConverter<ActionType>))]
 public enum ActionType { FfmpegExecute, VlcNavigate, Transcribe, SubtitleEdit, RefreshDirectory, IncludeCompanions, Chat }
 
 public sealed record ExecutableAction(

@@ -1,5 +1,8 @@
+using System.Text.Json.Serialization;
+
 namespace IaVideoCutty.Models;
 
+[JsonConverter(typeof(JsonStringEnumConverter<AiProviderType>))]
 public enum AiProviderType { OpenAi, Anthropic, Gemini, Grok, Ollama }
 
 public sealed class AppConfig

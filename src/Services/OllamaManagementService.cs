@@ -1,0 +1,21 @@
+using IaVideoCutty.Services.Interfaces;
+
+namespace IaVideoCutty.Services;
+
+public sealed class OllamaManagementService(IConfigService config) : IOllamaManagementService
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(3) };
+
+    public async Task<bool> IsRunningAsync(CancellationToken ct)
+    {
+        try
+        {
+            using var response = await Http.GetAsync(config.Current.OllamaUrl, ct);
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception) when (!ct.IsCancellationRequested)
+        {
+            return false;
+        }
+    }
+}
