@@ -443,12 +443,9 @@ public sealed partial class ChatViewModel : ViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException && retryCount < MaxFfmpegRetries)
         {
-            Logger.Warn(ex, "FFmpeg failed; asking the AI for a fix (retry {Retry})", retryCount + 1);
-            FfmpegProgress = 0;
-            ProgressLabel = string.Empty;
+            Logger.Warn(ex, "FFmpeg failed, retry {Retry}", retryCount + 1);
             // The failed action goes back with the error, so the AI can answer with a corrected one.
-            string json = System.Text.Json.JsonSerializer.Serialize(
-                new ExecutableAction(ActionType.FfmpegExecute, command), System.Text.Json.JsonSerializerOptions.Web);
+            string json = JsonSerializer.Serialize(new ExecutableAction(ActionType.FfmpegExecute, command), JsonSerializerOptions.Web);
             var reply = new ChatMessage { Role = "assistant" };
             AddMessageUiSafe(reply);
             await foreach (string chunk in _aiService.StreamResponseAsync(
@@ -461,9 +458,12 @@ public sealed partial class ChatViewModel : ViewModelBase
                 await ExecuteActionAsync(action, ct, retryCount + 1);
             return;
         }
+        finally
+        {
+            FfmpegProgress = 0;
+            ProgressLabel = string.Empty;
+        }
 
-        FfmpegProgress = 0;
-        ProgressLabel = string.Empty;
         AddMessageUiSafe(new ChatMessage { Role = "system", Content = _loc.Get("Chat.FfmpegDone", command.Description ?? "") });
         RefreshCompanionFiles();
         FileBrowserRefreshRequested?.Invoke(this, EventArgs.Empty);

@@ -1,6 +1,4 @@
 using Avalonia;
-using IaVideoCutty.Models;
-using NLog;
 
 namespace IaVideoCutty;
 

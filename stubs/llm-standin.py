@@ -1,7 +1,6 @@
 #!/usr/bin/env python3
-"""Stand-in for the AI providers' OpenAI-compatible chat API and for Ollama's server; no model behind it.
-POST .../chat/completions streams the last user message back word by word as server-sent events;
-GET / answers "Ollama is running". Usage: llm-standin.py HOST:PORT. Ends after a minute without requests."""
+"""Stand-in for the AI providers' OpenAI-compatible chat API and Ollama's server: streams the last user message
+back word by word; GET / answers like Ollama. Usage: llm-standin.py HOST:PORT. Ends after a minute idle."""
 import json, os, re, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -12,30 +11,26 @@ class Handler(BaseHTTPRequestHandler):
     def log_message(self, *args):
         pass
 
-    def start(self, kind):
+    def answer(self, kind, parts):
         global last
         last = time.time()
         self.send_response(200)
         self.send_header('Content-Type', kind)
         self.end_headers()
+        for part in parts:
+            self.wfile.write(part)
+            self.wfile.flush()
 
     def do_GET(self):
-        self.start('text/plain')
-        self.wfile.write(b'Ollama is running')
+        self.answer('text/plain', [b'Ollama is running'])
 
     def do_POST(self):
         body = json.loads(self.rfile.read(int(self.headers['Content-Length'])))
         text = next(m['content'] for m in reversed(body['messages']) if m['role'] == 'user')
-        if isinstance(text, list):
-            text = ''.join(part.get('text', '') for part in text)
-        self.start('text/event-stream')
-        for word in re.findall(r"\s*\S+\s*", text) + [None]:
-            choice = {'index': 0, 'delta': {'content': word} if word else {}, 'finish_reason': None if word else 'stop'}
-            chunk = {'id': 'standin', 'object': 'chat.completion.chunk', 'created': int(last), 'model': body['model'],
-                     'choices': [choice]}
-            self.wfile.write(f'data: {json.dumps(chunk)}\n\n'.encode())
-            self.wfile.flush()
-        self.wfile.write(b'data: [DONE]\n\n')
+        deltas = [({'content': w}, None) for w in re.findall(r'\s*\S+\s*', text)] + [({}, 'stop')]
+        self.answer('text/event-stream', [f'data: {json.dumps(c)}\n\n'.encode() for c in (
+            {'id': 'standin', 'object': 'chat.completion.chunk', 'created': int(last), 'model': body['model'],
+             'choices': [{'index': 0, 'delta': d, 'finish_reason': f}]} for d, f in deltas)] + [b'data: [DONE]\n\n'])
 
 
 def stop_when_idle():

@@ -15,17 +15,10 @@ public sealed record ExecutableAction(
 
 public sealed record FfmpegCommand(string Arguments, string? Description);
 
-public sealed record VlcNavCommand(string Action, double? Seconds = null, int? TrackId = null);
+public sealed record VlcNavCommand(string Action, double? Seconds, int? TrackId);
 
 public sealed record SubtitleCommand(
-    string Operation,
-    string InputPath,
-    string? OutputPath = null,
-    int? OffsetMs = null,
-    double? SourceFps = null,
-    double? TargetFps = null,
-    string? TargetFormat = null,
-    string? SecondInputPath = null,
-    string? TargetEncoding = null);
+    string Operation, string InputPath, string? OutputPath, int? OffsetMs, double? SourceFps, double? TargetFps,
+    string? TargetFormat, string? SecondInputPath, string? TargetEncoding);
 
 public sealed record ProgressUpdate(double Fraction, string Label);

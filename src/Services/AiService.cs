@@ -1,18 +1,12 @@
 using System.ClientModel;
 using System.Runtime.CompilerServices;
-using System.Text;
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using IaVideoCutty.Models;
 using IaVideoCutty.Services.Hardware;
-using IaVideoCutty.Services.Interfaces;
-using NLog;
 using OpenAI;
 using OpenAI.Chat;
 
 namespace IaVideoCutty.Services;
 
-public sealed partial class AiService(IConfigService config) : IAiService
+public sealed class AiService(IConfigService config) : IAiService
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     private readonly List<OpenAI.Chat.ChatMessage> _conversation = [];
@@ -38,20 +32,19 @@ public sealed partial class AiService(IConfigService config) : IAiService
         var client = new ChatClient(c.Model is "" ? model : c.Model, new ApiKeyCredential(key),
             new OpenAIClientOptions { Endpoint = new Uri(c.ApiBaseUrl is "" ? endpoint : c.ApiBaseUrl) });
         string system = $$$"""
-            You help the user cut and convert a video. Answer briefly. To act, put each action in its own ```json block;
-            the program runs them in order. Use full paths; FFmpeg arguments leave out "ffmpeg" itself.
+            You help cut and convert a video. Answer briefly. To act, give each action as its own ```json block;
+            they run in order. Use full paths; FFmpeg arguments leave out "ffmpeg".
             {"type":"FfmpegExecute","ffmpegCommand":{"arguments":"-i \"/v/a.mp4\" -ss 5 -t 10 -c copy \"/v/a_cut.mp4\"","description":"cut 5-15 s"}}
-            {"type":"VlcNavigate","vlcNavCommand":{"action":"seek","seconds":42}} (play, pause, seek, audio_track or subtitle_track with "trackId")
+            {"type":"VlcNavigate","vlcNavCommand":{"action":"seek","seconds":42}} (or play, pause, audio_track or subtitle_track with trackId)
             {"type":"Transcribe","transcribeLanguage":"auto"}
-            {"type":"SubtitleEdit","subtitleCommand":{"operation":"shift","inputPath":"/v/a.srt","offsetMs":1500}} (also change_fps with sourceFps and targetFps, convert with targetFormat, merge with secondInputPath, reencode with targetEncoding; outputPath is optional)
+            {"type":"SubtitleEdit","subtitleCommand":{"operation":"shift","inputPath":"/v/a.srt","offsetMs":1500}} (or change_fps: sourceFps, targetFps; convert: targetFormat; merge: secondInputPath; reencode: targetEncoding; outputPath is optional)
             {"type":"RefreshDirectory"}
             {"type":"IncludeCompanions","companionFileNames":["b.mp3"]}
-            Loaded file: {{{filePath ?? "none"}}}; player at {{{position:hh\:mm\:ss}}}
+            File: {{{filePath ?? "none"}}}, player at {{{position:hh\:mm\:ss}}}
             {{{metadata?.ToSummary()}}}
-            Player audio tracks: {{{string.Join("; ", audioTracks)}}}; subtitle tracks: {{{string.Join("; ", subtitleTracks)}}}
-            Files in the folder to ask the user about before using them: {{{string.Join(", ", pendingCompanions ?? [])}}}
-            Whisper transcription: {{{(whisperAvailable ? "available" : "no model")}}}
-            Hardware encoders: {{{string.Join(", ", hardware?.HardwareEncoders ?? [])}}}
+            Player tracks: audio {{{string.Join("; ", audioTracks)}}}; subtitles {{{string.Join("; ", subtitleTracks)}}}
+            Ask the user before using: {{{string.Join(", ", pendingCompanions ?? [])}}}
+            Whisper: {{{(whisperAvailable ? "yes" : "no model")}}}; hardware encoders: {{{string.Join(", ", hardware?.HardwareEncoders ?? [])}}}
             """;
         _conversation.Add(new UserChatMessage(userText));
         var reply = new StringBuilder();
@@ -70,23 +63,14 @@ public sealed partial class AiService(IConfigService config) : IAiService
 
     public IReadOnlyList<ExecutableAction> ParseLastResponse()
     {
-        MatchCollection blocks = JsonBlock().Matches(_lastResponse);
+        MatchCollection blocks = Regex.Matches(_lastResponse, @"```json\s*(.*?)```", RegexOptions.Singleline);
         if (blocks.Count == 0) return [new ExecutableAction(ActionType.Chat)];
         var actions = new List<ExecutableAction>();
         foreach (Match block in blocks)
         {
-            try
-            {
-                actions.Add(JsonSerializer.Deserialize<ExecutableAction>(block.Groups[1].Value, JsonSerializerOptions.Web)!);
-            }
-            catch (JsonException ex)
-            {
-                Logger.Warn(ex, "Skipping an action block that does not parse");
-            }
+            try { actions.Add(JsonSerializer.Deserialize<ExecutableAction>(block.Groups[1].Value, JsonSerializerOptions.Web)!); }
+            catch (JsonException ex) { Logger.Warn(ex, "Skipping an action block that does not parse"); }
         }
         return actions;
     }
-
-    [GeneratedRegex(@"```json\s*(.*?)```", RegexOptions.Singleline)]
-    private static partial Regex JsonBlock();
 }

@@ -1,7 +1,3 @@
-using System.Text.Json;
-using IaVideoCutty.Models;
-using IaVideoCutty.Services.Interfaces;
-
 namespace IaVideoCutty.Services;
 
 public sealed class ConfigService : IConfigService

@@ -1,6 +1,3 @@
-using IaVideoCutty.Models;
-using IaVideoCutty.Services.Interfaces;
-
 namespace IaVideoCutty.Services;
 
 public sealed class FileSystemService : IFileSystemService

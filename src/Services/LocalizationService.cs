@@ -1,6 +1,3 @@
-using System.Text.Json;
-using IaVideoCutty.Services.Interfaces;
-
 namespace IaVideoCutty.Services;
 
 public sealed class LocalizationService : ILocalizationService

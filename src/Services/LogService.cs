@@ -1,6 +1,3 @@
-using IaVideoCutty.Services.Interfaces;
-using NLog;
-
 namespace IaVideoCutty.Services;
 
 public sealed class LogService : ILogService

@@ -1,5 +1,3 @@
-using IaVideoCutty.Services.Interfaces;
-
 namespace IaVideoCutty.Services;
 
 public sealed class OllamaManagementService(IConfigService config) : IOllamaManagementService
@@ -8,14 +6,7 @@ public sealed class OllamaManagementService(IConfigService config) : IOllamaMana
 
     public async Task<bool> IsRunningAsync(CancellationToken ct)
     {
-        try
-        {
-            using var response = await Http.GetAsync(config.Current.OllamaUrl, ct);
-            return response.IsSuccessStatusCode;
-        }
-        catch (Exception) when (!ct.IsCancellationRequested)
-        {
-            return false;
-        }
+        try { return (await Http.GetAsync(config.Current.OllamaUrl, ct)).IsSuccessStatusCode; }
+        catch (Exception) when (!ct.IsCancellationRequested) { return false; }
     }
 }

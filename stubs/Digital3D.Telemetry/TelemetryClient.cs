@@ -1,6 +1,5 @@
 // Stand-in for the maker's telemetry package, which cannot be had: its interface, and a client that writes
 // each event to the log instead of sending it.
-using NLog;
 
 namespace Digital3D.Telemetry;
 

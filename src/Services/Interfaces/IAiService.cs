@@ -1,4 +1,3 @@
-using IaVideoCutty.Models;
 using IaVideoCutty.Services.Hardware;
 
 namespace IaVideoCutty.Services.Interfaces;

@@ -1,5 +1,3 @@
-using IaVideoCutty.Models;
-
 namespace IaVideoCutty.Services.Interfaces;
 
 public interface IConfigService
