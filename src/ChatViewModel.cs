@@ -433,10 +433,13 @@ public sealed partial class ChatViewModel : ViewModelBase
     private async Task ExecuteFfmpegWithRetryAsync(FfmpegCommand command, CancellationToken ct, int retryCount)
     {
         _log.Command($"FFmpeg: {command.Arguments}");
+        // Reports are posted, so the last may land after the run has ended.
+        bool running = true;
         try
         {
             await _ffmpegService.RunAsync(command.Arguments, new Progress<double>(f =>
             {
+                if (!running) return;
                 FfmpegProgress = f;
                 ProgressLabel = $"{command.Description} {f:P0}";
             }), ct);
@@ -444,7 +447,7 @@ public sealed partial class ChatViewModel : ViewModelBase
         catch (Exception ex) when (ex is not OperationCanceledException && retryCount < MaxFfmpegRetries)
         {
             Logger.Warn(ex, "FFmpeg failed, retry {Retry}", retryCount + 1);
-            // The failed action goes back with the error, so the AI can answer with a corrected one.
+            // Sent with the failed action, the AI can answer a corrected one.
             string json = JsonSerializer.Serialize(new ExecutableAction(ActionType.FfmpegExecute, command), JsonSerializerOptions.Web);
             var reply = new ChatMessage { Role = "assistant" };
             AddMessageUiSafe(reply);
@@ -460,6 +463,7 @@ public sealed partial class ChatViewModel : ViewModelBase
         }
         finally
         {
+            running = false;
             FfmpegProgress = 0;
             ProgressLabel = string.Empty;
         }

@@ -16,19 +16,24 @@ public sealed partial class MainWindow : Window
         InitializeComponent();
         DataContext = _chat = chat;
         _vlc = vlc;
-        Video.MediaPlayer = vlc.Player;
         _folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path)!;
         ShowFiles();
         chat.FileBrowserRefreshRequested += (_, _) => ShowFiles();
-        // The player draws into the window, so the video given at start loads once the window is open.
-        if (File.Exists(path)) Opened += async (_, _) => await LoadAsync(path);
+        // The video view has its native window only once this window is open.
+        Opened += async (_, _) =>
+        {
+            Video.MediaPlayer = vlc.Player;
+            if (File.Exists(path)) await LoadAsync(path);
+        };
     }
 
     private void ShowFiles() => Files.ItemsSource = _fileSystem.GetChildren(_folder);
 
     private async void OnFilePicked(object? sender, SelectionChangedEventArgs e)
     {
-        if (Files.SelectedItem is FileSystemNode { IsDirectory: false } node) await LoadAsync(node.FullPath);
+        // A refresh selects the loaded file again.
+        if (Files.SelectedItem is FileSystemNode { IsDirectory: false } node && node.FullPath != _chat.CurrentFilePath)
+            await LoadAsync(node.FullPath);
     }
 
     private Task LoadAsync(string path)

@@ -4,7 +4,6 @@ namespace IaVideoCutty;
 
 internal static class Program
 {
-    [STAThread]
     public static void Main(string[] args)
     {
         LogManager.Setup().LoadConfiguration(b => b.ForLogger().WriteToConsole().WriteToFile(Path.Combine(AppConfig.Folder, "log.txt")));

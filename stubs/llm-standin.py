@@ -29,8 +29,7 @@ class Handler(BaseHTTPRequestHandler):
         text = next(m['content'] for m in reversed(body['messages']) if m['role'] == 'user')
         deltas = [({'content': w}, None) for w in re.findall(r'\s*\S+\s*', text)] + [({}, 'stop')]
         self.answer('text/event-stream', [f'data: {json.dumps(c)}\n\n'.encode() for c in (
-            {'id': 'standin', 'object': 'chat.completion.chunk', 'created': int(last), 'model': body['model'],
-             'choices': [{'index': 0, 'delta': d, 'finish_reason': f}]} for d, f in deltas)] + [b'data: [DONE]\n\n'])
+            {'model': body['model'], 'choices': [{'index': 0, 'delta': d, 'finish_reason': f}]} for d, f in deltas)] + [b'data: [DONE]\n\n'])
 
 
 def stop_when_idle():

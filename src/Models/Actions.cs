@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace IaVideoCutty.Models;
 
-[JsonConverter(typeof(JsonStringEnumConverter<ActionType>))]
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ActionType { FfmpegExecute, VlcNavigate, Transcribe, SubtitleEdit, RefreshDirectory, IncludeCompanions, Chat }
 
 public sealed record ExecutableAction(

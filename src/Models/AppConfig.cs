@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace IaVideoCutty.Models;
 
-[JsonConverter(typeof(JsonStringEnumConverter<AiProviderType>))]
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum AiProviderType { OpenAi, Anthropic, Gemini, Grok, Ollama }
 
 public sealed class AppConfig

@@ -32,7 +32,7 @@ public sealed class AiService(IConfigService config) : IAiService
         var client = new ChatClient(c.Model is "" ? model : c.Model, new ApiKeyCredential(key),
             new OpenAIClientOptions { Endpoint = new Uri(c.ApiBaseUrl is "" ? endpoint : c.ApiBaseUrl) });
         string system = $$$"""
-            You help cut and convert a video. Answer briefly. To act, give each action as its own ```json block;
+            You help cut and convert a video. To act, give each action as its own ```json block;
             they run in order. Use full paths; FFmpeg arguments leave out "ffmpeg".
             {"type":"FfmpegExecute","ffmpegCommand":{"arguments":"-i \"/v/a.mp4\" -ss 5 -t 10 -c copy \"/v/a_cut.mp4\"","description":"cut 5-15 s"}}
             {"type":"VlcNavigate","vlcNavCommand":{"action":"seek","seconds":42}} (or play, pause, audio_track or subtitle_track with trackId)

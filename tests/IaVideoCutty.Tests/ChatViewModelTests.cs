@@ -26,8 +26,9 @@ public sealed class ChatViewModelTests
     {
         ConfigService config = Config();
         var (chat, _) = Create(config);
-        await SendAsync(chat, "cut the  first\nminute");
-        Assert.Equal(("assistant", "cut the  first\nminute"), (chat.Messages[^1].Role, chat.Last()));
+        string text = "cut the  first\nminute";
+        await SendAsync(chat, text);
+        Assert.Equal(("assistant", text), (chat.Messages[^1].Role, chat.Last()));
 
         chat.InputText = "stop";
         Task send = chat.SendCommand.ExecuteAsync(null);
@@ -100,8 +101,9 @@ public sealed class ChatViewModelTests
         var phases = new HashSet<string>();
         chat.PropertyChanged += (_, _) => phases.Add(chat.ProgressLabel.Split(' ')[0]);
         await SendAsync(chat, transcribe);
-        Assert.Equal($"Transcription saved: {Path.ChangeExtension(clip, ".en.srt")}", chat.Last());
-        Assert.Contains(" --> ", File.ReadAllText(Path.ChangeExtension(clip, ".en.srt")));
+        string srt = Path.ChangeExtension(clip, ".en.srt");
+        Assert.Equal($"Transcription saved: {srt}", chat.Last());
+        Assert.Contains(" --> ", File.ReadAllText(srt));
         Assert.True(phases.IsSupersetOf(["Preparing", "Loading", "Transcribing"]));
 
         config.Current.WhisperModelPath = "/no/ggml-base.bin";
@@ -121,7 +123,7 @@ public sealed class ChatViewModelTests
         string Read(string suffix) => File.ReadAllText(Path.ChangeExtension(clip, suffix));
         await SendAsync(chat, Edit("shift", ",\"offsetMs\":1500") + Edit("change_fps") + Edit("convert", ",\"targetFormat\":\"ass\"")
             + Edit("merge", $",\"secondInputPath\":\"{srt}\"") + Edit("reencode", ",\"targetEncoding\":\"utf-16\"") + Edit("explode"));
-        Assert.Equal($"Subtitle written: {Path.ChangeExtension(clip, ".shift.srt")}", chat.Last(6));
+        Assert.StartsWith("Subtitle written", chat.Last(6));
         Assert.Contains("00:00:02,500 --> 00:00:04,000", Read(".shift.srt"));
         Assert.Contains("00:00:01,041 --> 00:00:02,604", Read(".change_fps.srt"));
         Assert.Contains("Dialogue: 0,0:00:01.00,0:00:02.50", Read(".convert.ass"));

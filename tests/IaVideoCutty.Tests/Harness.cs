@@ -29,7 +29,7 @@ public static class Harness
     {
         string address = FreeAddress();
         Process.Start("python3", [Path.Combine(Root, "stubs", "llm-standin.py"), address]).Dispose();
-        // Task.Run: the UI thread, which would run the continuations, waits here.
+        // Task.Run: the UI thread, which runs continuations, waits here.
         var config = new ConfigService();
         config.Current.OllamaUrl = $"http://{address}";
         Task.Run(() => new OllamaInstallService(config, new OllamaManagementService(config))
