@@ -154,6 +154,8 @@ public sealed partial class ChatViewModel : ViewModelBase
                     Content = _loc["Chat.AnalyzingVideo"]
                 });
 
+                _cachedMetadata = null;
+                _cachedMetadataPath = null;
                 var meta = await _ffmpegService.ProbeMetadataAsync(filePath);
                 _cachedMetadata = meta;
                 _cachedMetadataPath = filePath;

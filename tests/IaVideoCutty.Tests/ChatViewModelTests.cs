@@ -18,7 +18,8 @@ public sealed class ChatViewModelTests
         Assert.EndsWith("\n  • other.mp3", chat.Messages[2].Content);
 
         await chat.OnFileLoadedAsync(Path.ChangeExtension(clip, ".mkv"));
-        Assert.StartsWith("Could not read the video", chat.Last());
+        await chat.OnFileLoadedAsync(clip);
+        Assert.StartsWith("Could not read the video", chat.Last(4));
     }
 
     [AvaloniaFact]
