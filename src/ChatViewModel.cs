@@ -10,7 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 using IaVideoCutty.Models;
 using IaVideoCutty.Services.Interfaces;
 using NLog;
-using CancellationToken = System.Threading.CancellationToken;
+using System.Threading;
 using Digital3D.Telemetry;
 using IaVideoCutty.Services.Hardware;
 
@@ -254,7 +254,7 @@ public sealed partial class ChatViewModel : ViewModelBase
             TimeSpan vlcPos = _vlcService.CurrentPosition;
 
             // Stream the AI response token-by-token for immediate UX
-            var responseBuilder = new System.Text.StringBuilder();
+            var responseBuilder = new StringBuilder();
             var aiMessage = new ChatMessage { Role = "assistant", Content = "" };
             Messages.Add(aiMessage);
 
