@@ -156,18 +156,16 @@ public sealed partial class ChatViewModel : ViewModelBase
 
                 _cachedMetadata = null;
                 _cachedMetadataPath = null;
-                var meta = await _ffmpegService.ProbeMetadataAsync(filePath);
-                _cachedMetadata = meta;
+                _cachedMetadata = await _ffmpegService.ProbeMetadataAsync(filePath);
                 _cachedMetadataPath = filePath;
 
                 // Enumerate sibling files in the same directory for companion discovery
                 RefreshCompanionFiles();
 
-                var summary = _cachedMetadata.ToSummary();
                 AddMessageUiSafe(new ChatMessage
                 {
                     Role = "system",
-                    Content = summary
+                    Content = _cachedMetadata.ToSummary()
                 });
 
                 if (_pendingCompanionFiles.Count > 0)
@@ -224,8 +222,7 @@ public sealed partial class ChatViewModel : ViewModelBase
         // Auto-start Ollama if it's the active provider and not running
         if (config.ActiveProvider == AiProviderType.Ollama)
         {
-            bool running = await _ollamaManager.IsRunningAsync(ct);
-            if (!running)
+            if (!await _ollamaManager.IsRunningAsync(ct))
             {
                 _log.Info(_loc["Ollama.Starting"]);
                 // The wait runs only if the start call succeeded. The re-check below runs either
@@ -266,13 +263,11 @@ public sealed partial class ChatViewModel : ViewModelBase
                 _pendingCompanionFiles.Count > 0 ? _pendingCompanionFiles : null,
                 _whisperService.IsModelDownloaded(), _hwHolder.Value, ct))
             {
-                {
-                    responseBuilder.Append(chunk);
-                    // Update on UI thread
-                    string accumulated = responseBuilder.ToString();
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                        aiMessage.Content = accumulated);
-                }
+                responseBuilder.Append(chunk);
+                // Update on UI thread
+                string accumulated = responseBuilder.ToString();
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    aiMessage.Content = accumulated);
             }
 
             // Actions are parsed only after the stream has fully ended.
@@ -521,8 +516,8 @@ public sealed partial class ChatViewModel : ViewModelBase
                 CurrentFilePath,
                 language,
                 model: null,
-                  progress,
-                  ct);
+                progress,
+                ct);
 
             FfmpegProgress = 0;
             ProgressLabel = string.Empty;
@@ -568,7 +563,7 @@ public sealed partial class ChatViewModel : ViewModelBase
                 "convert" => await _subtitleService.ConvertFormatAsync(
                     cmd.InputPath, cmd.TargetFormat ?? "srt", cmd.OutputPath, ct),
                 "merge" => await _subtitleService.MergeAsync(
-                    cmd.InputPath, cmd.SecondInputPath  ?? "", cmd.OutputPath, ct),
+                    cmd.InputPath, cmd.SecondInputPath ?? "", cmd.OutputPath, ct),
                 "reencode" => await _subtitleService.ReencodeAsync(
                     cmd.InputPath, cmd.TargetEncoding ?? "utf-8", cmd.OutputPath, ct),
                 _ => throw new InvalidOperationException($"Unknown subtitle operation: {cmd.Operation}")
